@@ -22,14 +22,14 @@ namespace BelreTo.Vision.Calibration.Interfaces
         void LoadAll();
         void SaveAll();
 
-        (bool Success, double Px, double Py, double Angle) ConvertPixelToPosition(
-            (double px, double py, double angle) pixelCoord,
+        (bool Valid, double X, double Y, double U) ConvertPixelToPosition(
+            (double X, double Y, double U) pixelCoord,
             double[] robotCoord,
             CalibrationInfo calib,
             RobotBrand robotBrand = RobotBrand.HIWIN);
 
-        (bool Success, double Px, double Py, double Angle) ConvertPixelToPosition(
-            (double px, double py, double angle) pixelCoord,
+        (bool Valid, double X, double Y, double U) ConvertPixelToPosition(
+            (double X, double Y, double U) pixelCoord,
             double[] robotCoord,
             Guid calibId,
             RobotBrand robotBrand = RobotBrand.HIWIN);
