@@ -530,15 +530,13 @@ namespace BelreTo.Vision.Calibration.Services
             if (cancellationToken.IsCancellationRequested)
                 return (false, null, 0, 0);
             var M = CalculateImageRotationMatrix(P0, P1, P2);
-            var P11 = Vector<double>.Build.Dense(new double[] { distance, 0 });
             var P21 = Vector<double>.Build.Dense(new double[] { P1.X, P1.Y }) - Vector<double>.Build.Dense(new double[] { P0.X, P0.Y });
-            // Scale in robot units per pixel along each image axis: the known robot step
-            // (distance, 0) is mapped by M and divided by the measured pixel shift. Example:
-            // distance 20 with M as identity and P1-P0 = (100, 0) gives PixelScaleX = 0.2;
-            // PixelScaleY divides by P21[1], which is near zero when the X move shows little Y
-            // shift, so that value can become very large or infinite.
-            var PixelScaleX = Math.Abs((M * P11)[0] / P21[0]);
-            var PixelScaleY = Math.Abs((M * P11)[1] / P21[1]);
+            var P31 = Vector<double>.Build.Dense(new double[] { P2.X, P2.Y }) - Vector<double>.Build.Dense(new double[] { P0.X, P0.Y });
+            // Scale in robot units per pixel: the known robot step over the length of the pixel
+            // shift it caused, X from the +X move and Y from the +Y move. Example: distance 20
+            // with P1-P0 = (100, 0) gives PixelScaleX = 0.2, whatever the image rotation.
+            var PixelScaleX = distance / P21.L2Norm();
+            var PixelScaleY = distance / P31.L2Norm();
             return (true, M, PixelScaleX, PixelScaleY);
         }
         /// <summary>
