@@ -110,10 +110,8 @@ namespace BelreTo.Vision
             _discovered = true;
             foreach (var engine in CreateEngineInstances())
             {
-                // Duplicate detection is case-sensitive here, while GetOrLoad and SetCurrent match
-                // names ignoring case. So "Foo" and "foo" can both be kept but only the first is
-                // reachable by name.
-                if (_engines.Any(e => e.EngineName == engine.EngineName)) continue;
+                // Names are compared ignoring case, as GetOrLoad and SetCurrent match them.
+                if (_engines.Any(e => string.Equals(e.EngineName, engine.EngineName, StringComparison.OrdinalIgnoreCase))) continue;
                 _engines.Add(engine);
             }
             EnginesChanged?.Invoke();

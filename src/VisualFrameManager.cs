@@ -95,11 +95,9 @@ namespace BelreTo.Vision
             {
                 if (_frames.Count == 0) return; // 无可清空 不触发，防空字典冗余重绑定
                 _frames.Clear();
-                // Unlike Register and Unregister, this raises FramesChanged while still holding
-                // the lock, so a handler that blocks on another thread calling into this class can
-                // deadlock.
-                FramesChanged?.Invoke();
             }
+            // 锁外触发，订阅者可安全回读 GetAll / GetFrame
+            FramesChanged?.Invoke();
         }
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BelreTo.Vision.Tests
@@ -31,6 +33,24 @@ namespace BelreTo.Vision.Tests
                 VisualFrameManager.Clear();
                 Assert.Empty(VisualFrameManager.GetAll());
                 Assert.Equal(6, changes);
+            }
+            finally
+            {
+                VisualFrameManager.FramesChanged -= OnChanged;
+            }
+        }
+
+        [Fact]
+        public void Clear_RaisesFramesChangedOutsideTheLock_SoAHandlerCanWaitOnAnotherThreadReadingFrames()
+        {
+            VisualFrameManager.Register("cam1", "Top");
+            bool? readBack = null;
+            void OnChanged() => readBack = Task.Run(() => VisualFrameManager.GetAll().Count).Wait(TimeSpan.FromSeconds(2));
+            VisualFrameManager.FramesChanged += OnChanged;
+            try
+            {
+                VisualFrameManager.Clear();
+                Assert.True(readBack);
             }
             finally
             {
