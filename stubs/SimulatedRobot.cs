@@ -64,9 +64,6 @@ namespace BelreTo.Robot.Simulation
         /// <summary>标定块世界角度（度）</summary>
         public double BlockAngle { get; private set; }
 
-        /// <summary>标定块是否被夹持</summary>
-        public bool BlockHeld => _held;
-
         /// <summary>
         /// 运动到点位（给出 z 时以该高度），被夹持的标定块随之移动
         /// </summary>
@@ -144,7 +141,7 @@ namespace BelreTo.Robot.Simulation
         }
 
         /// <summary>当前工具点世界坐标：法兰 + R(U)·工具偏移</summary>
-        public (double X, double Y) ToolPoint()
+        private (double X, double Y) ToolPoint()
         {
             var (x, y) = Rotate(ToolX, ToolY, _pose.U);
             return (_pose.X + x, _pose.Y + y);
