@@ -3,6 +3,8 @@ using System.Collections.ObjectModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using BelreTo.Robot.Enums;
 using BelreTo.Robot.Models;
 using BelreTo.Robot.Models.Robot;
@@ -62,6 +64,32 @@ namespace BelreTo.Vision.Tests
                 var third = new CalibrationStore(folder);
                 third.LoadAll();
                 Assert.Equal(1, Assert.Single(third.GetAllCalibrations()).Index);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public async Task Removal_KeepsARecordAddedWhileItRenumbers()
+        {
+            string folder = TempFolder();
+            try
+            {
+                var store = new CalibrationStore(folder);
+                var identity = new double[,] { { 1, 0, 0 }, { 0, 1, 0 } };
+                var records = Enumerable.Range(0, 100)
+                    .Select(i => store.AddOrUpdateCalibration(Record("R" + i, CameraMount.FixedDown, identity))).ToList();
+
+                var removal = Task.Run(() => store.RemoveCalibration(records[0].Id));
+                // 第二项改为 Index 1 时，删除正在逐项重排写盘
+                while (records[1].Index != 1) Thread.MemoryBarrier();
+                var late = store.AddOrUpdateCalibration(Record("Late", CameraMount.FixedDown, identity));
+                Assert.True(await removal);
+
+                Assert.Equal(100, store.GetAllCalibrations().Count);
+                Assert.Same(late, store.GetCalibration(late.Id));
             }
             finally
             {

@@ -172,7 +172,8 @@ namespace BelreTo.Vision.Calibration.Services
             {
                 // The collection is replaced, not changed in place, so anyone observing the
                 // previous ObservableCollection gets no further change notifications.
-                _calibrations = new ObservableCollection<CalibrationInfo>(newList);
+                // 以当前集合重建，保留重排期间其他线程新增的标定
+                _calibrations = new ObservableCollection<CalibrationInfo>(_calibrations.OrderBy(c => c.Index));
             }
             return removed;
         }
