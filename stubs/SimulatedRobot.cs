@@ -74,8 +74,8 @@ namespace BelreTo.Robot.Simulation
             if (z.HasValue) _pose.Z = z.Value;
             if (_held)
             {
-                var (x, y) = Rotate(_localX, _localY, _pose.U);
-                (BlockX, BlockY, BlockAngle) = (_pose.X + x, _pose.Y + y, _pose.U + _localAngle);
+                var (x, y) = Rotate(_localX, _localY, Turn);
+                (BlockX, BlockY, BlockAngle) = (_pose.X + x, _pose.Y + y, Turn + _localAngle);
             }
             return Task.FromResult(true);
         }
@@ -110,7 +110,7 @@ namespace BelreTo.Robot.Simulation
         public void PlaceBlock()
         {
             (BlockX, BlockY) = ToolPoint();
-            BlockAngle = _pose.U;
+            BlockAngle = Turn;
             _held = false;
             if (_output) Grip();
         }
@@ -133,25 +133,28 @@ namespace BelreTo.Robot.Simulation
             if (CameraOnArm)
             {
                 (cx, cy) = ToolPoint();
-                turn -= _pose.U;
+                turn -= Turn;
             }
             var (dx, dy) = Rotate(BlockX - cx, BlockY - cy, turn);
             return (true, ImageWidth / 2.0 + dx / Scale, ImageHeight / 2.0 + dy / Scale,
                     BlockAngle + turn, ImageWidth, ImageHeight);
         }
 
-        /// <summary>当前工具点世界坐标：法兰 + R(U)·工具偏移</summary>
+        /// <summary>法兰在世界中的转角：韩华的 U 按相反方向计</summary>
+        private double Turn => Brand == RobotBrand.Hanwha ? -_pose.U : _pose.U;
+
+        /// <summary>当前工具点世界坐标：法兰 + R(转角)·工具偏移</summary>
         private (double X, double Y) ToolPoint()
         {
-            var (x, y) = Rotate(ToolX, ToolY, _pose.U);
+            var (x, y) = Rotate(ToolX, ToolY, Turn);
             return (_pose.X + x, _pose.Y + y);
         }
 
         private void Grip()
         {
             _held = true;
-            (_localX, _localY) = Rotate(BlockX - _pose.X, BlockY - _pose.Y, -_pose.U);
-            _localAngle = BlockAngle - _pose.U;
+            (_localX, _localY) = Rotate(BlockX - _pose.X, BlockY - _pose.Y, -Turn);
+            _localAngle = BlockAngle - Turn;
         }
 
         private static (double X, double Y) Rotate(double x, double y, double degree)

@@ -145,6 +145,31 @@ namespace BelreTo.Vision.Tests
             Assert.Equal(robot.ToolY, offset.Y, 0.2);
         }
 
+        [Theory]
+        [InlineData(RobotBrand.Normal)]
+        [InlineData(RobotBrand.Hanwha)]
+        public async Task MobileJ4_NinePoint_MarksTheBlock_AndMapsAPhotographedPixelToIt(RobotBrand brand)
+        {
+            var (robot, service, record) = Rig(CameraMount.MobileJ4, 30);
+            robot.Brand = brand;
+            var tool = await service.CalibrateUncalibratedCameraTool(record, robot, CancellationToken.None);
+            Assert.True(tool.Success);
+            record.RobotCameraRotationMatrix = tool.RobotCameraRotationMatrix.ToArray();
+
+            Assert.True((await service.AutoNinePointCalibration(record, robot, CancellationToken.None)).Success);
+            Assert.Equal(292, record.MarkPoint.X, 0.2);
+            Assert.Equal(79, record.MarkPoint.Y, 0.2);
+
+            robot.SetBlockOnTable(295, 82);
+            var pose = new RPoint { X = record.CenterPoint.X + 1, Y = record.CenterPoint.Y - 2, Z = 10, U = record.CenterPoint.U };
+            await robot.CalibMotionAsync(pose);
+            var shot = robot.Capture();
+            var position = new CalibrationStore(".").ConvertPixelToPosition(
+                (shot.X, shot.Y, shot.Angle), new double[] { pose.X, pose.Y, pose.U }, record, brand);
+            Assert.Equal(295, position.X, 0.2);
+            Assert.Equal(82, position.Y, 0.2);
+        }
+
         [Fact]
         public async Task NinePoint_OnTheSimulationBrand_FindsTheMatrixItself_AndSetsMarkPoint()
         {

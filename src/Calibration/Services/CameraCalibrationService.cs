@@ -708,7 +708,10 @@ namespace BelreTo.Vision.Calibration.Services
                 ToolCoord toolCoord = new();
                 toolCoord.SetTool(calibrationInfo.Tool.X, calibrationInfo.Tool.Y);
                 var p0 = Vector<double>.Build.Dense(new double[] { calibrationInfo.CenterPoint.X, calibrationInfo.CenterPoint.Y });
-                Vector<double> pn = toolCoord.GetToolnCoord(p0, calibrationInfo.CenterPoint.U);
+                double u0 = calibrationInfo.CenterPoint.U;
+                if (robot.Brand == RobotBrand.Hanwha)
+                    u0 *= -1;
+                Vector<double> pn = toolCoord.GetToolnCoord(p0, u0);
                 calibrationInfo.MarkPoint ??= new RPoint();
                 calibrationInfo.MarkPoint = calibrationInfo.CenterPoint.Clone();
                 calibrationInfo.MarkPoint.X = (float)pn[0];
