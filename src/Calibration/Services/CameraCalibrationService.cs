@@ -765,8 +765,8 @@ namespace BelreTo.Vision.Calibration.Services
             if (cancellationToken.IsCancellationRequested)
                 return (false, null, null, null);
             // 计算仿射变换矩阵并估计缩放、旋转及平移量
-            var matPixel = new Mat(9, 2, MatType.CV_64F);
-            var matRobot = new Mat(9, 2, MatType.CV_64F);
+            using var matPixel = new Mat(9, 2, MatType.CV_64F);
+            using var matRobot = new Mat(9, 2, MatType.CV_64F);
             for (int i = 0; i < 9; i++)
             {
                 matPixel.Set<double>(i, 0, PixelPoslist[i].X);
@@ -806,7 +806,7 @@ namespace BelreTo.Vision.Calibration.Services
             // A RANSAC fit with a 3-unit reprojection threshold, in robot units since matRobot is
             // the target, so outliers among the nine pairs can be left out of the model. A null or
             // empty result means no model was found.
-            var mat2d = Cv2.EstimateAffine2D(matPixel, matRobot, method: RobustEstimationAlgorithms.RANSAC, ransacReprojThreshold: 3.0, maxIters: 2000, confidence: 0.99, refineIters: 10);
+            using var mat2d = Cv2.EstimateAffine2D(matPixel, matRobot, method: RobustEstimationAlgorithms.RANSAC, ransacReprojThreshold: 3.0, maxIters: 2000, confidence: 0.99, refineIters: 10);
             if (mat2d == null || mat2d.Empty())
                 return (false, null, null, null);
             double a = mat2d.Get<double>(0, 0);
