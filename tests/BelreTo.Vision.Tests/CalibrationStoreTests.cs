@@ -84,7 +84,7 @@ namespace BelreTo.Vision.Tests
 
                 var removal = Task.Run(() => store.RemoveCalibration(records[0].Id));
                 // 第二项改为 Index 1 时，删除正在逐项重排写盘
-                while (records[1].Index != 1) Thread.MemoryBarrier();
+                while (records[1].Index != 1 && !removal.IsCompleted) Thread.MemoryBarrier();
                 var late = store.AddOrUpdateCalibration(Record("Late", CameraMount.FixedDown, identity));
                 Assert.True(await removal);
 
