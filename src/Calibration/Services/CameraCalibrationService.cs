@@ -700,8 +700,8 @@ namespace BelreTo.Vision.Calibration.Services
             if (calibrationInfo.CameraMount == CameraMount.MobileJ4)
             {
                 // 移动相机：仅使用中心点作为标定原点，不动作到 rPoint[0]
-                bool isSuccess1 = await robot.CalibMotionAsync(calibrationInfo.CenterPoint);
-                if (!isSuccess1) return (false, null, null, null);
+                bool isSuccess = await robot.CalibMotionAsync(calibrationInfo.CenterPoint);
+                if (!isSuccess) return (false, null, null, null);
                 if (cancellationToken.IsCancellationRequested)
                     return (false, null, null, null);
                 // 将机器人位姿经Tool变换得到目标点在图像中心对应的机械臂坐标(nCoord)
@@ -721,17 +721,17 @@ namespace BelreTo.Vision.Calibration.Services
             {
                 if (calibrationInfo.CameraMount == CameraMount.FixedDown)
                 {
-                    bool isSuccess1 = await robot.CalibMotionAsync(rPoints[i]);
-                    if (!isSuccess1) return (false, null, null, null);
+                    bool isSuccess = await robot.CalibMotionAsync(rPoints[i]);
+                    if (!isSuccess) return (false, null, null, null);
                     if (cancellationToken.IsCancellationRequested) return (false, null, null, null);
                     await robot.CalibOutIOAsync(false);
-                    isSuccess1 = await robot.CalibMotionAsync(calibrationInfo.HomePoint);
-                    if (!isSuccess1) return (false, null, null, null);
+                    isSuccess = await robot.CalibMotionAsync(calibrationInfo.HomePoint);
+                    if (!isSuccess) return (false, null, null, null);
                 }
                 else
                 {
-                    bool isSuccess1 = await robot.CalibMotionAsync(rPoints[i], rPoints[i].Z);
-                    if (!isSuccess1) return (false, null, null, null);
+                    bool isSuccess = await robot.CalibMotionAsync(rPoints[i], rPoints[i].Z);
+                    if (!isSuccess) return (false, null, null, null);
                 }
                 if (cancellationToken.IsCancellationRequested)
                     return (false, null, null, null);
@@ -743,8 +743,8 @@ namespace BelreTo.Vision.Calibration.Services
                 PixelPoslist.Add(curPixel);
                 if (calibrationInfo.CameraMount == CameraMount.FixedDown)
                 {
-                    bool isSuccess1 = await robot.CalibMotionAsync(rPoints[i]);
-                    if (!isSuccess1) return (false, null, null, null);
+                    bool isSuccess = await robot.CalibMotionAsync(rPoints[i]);
+                    if (!isSuccess) return (false, null, null, null);
                     if (cancellationToken.IsCancellationRequested) return (false, null, null, null);
                     await robot.CalibOutIOAsync(true);
                 }
