@@ -95,13 +95,13 @@ namespace BelreTo.Vision.Calibration.Services
             }
 
             //自动识别机械臂与图像旋转矩阵
-            var robotCameraRotationMatrix = await AutoIdentifyRobotCameraRotationMatrix(calibrationInfo, robot, cancellationToken);
-            if (!robotCameraRotationMatrix.Success)
+            var autoIdentifyResult = await AutoIdentifyRobotCameraRotationMatrix(calibrationInfo, robot, cancellationToken);
+            if (!autoIdentifyResult.Success)
                 return (false, null, 0, 0, 0, 0);
 
-            PixelScaleX = robotCameraRotationMatrix.PixelScaleX;
-            PixelScaleY = robotCameraRotationMatrix.PixelScaleY;
-            Matrix<double> RobotCameraRotationMatrix = robotCameraRotationMatrix.Matrix; //机械臂与图像旋转矩阵
+            PixelScaleX = autoIdentifyResult.PixelScaleX;
+            PixelScaleY = autoIdentifyResult.PixelScaleY;
+            Matrix<double> RobotCameraRotationMatrix = autoIdentifyResult.Matrix; //机械臂与图像旋转矩阵
             // 拍照(获取标定目标在图像中的坐标)
             var photoResult = await CaptureAndProcessCallback!();
             if (!photoResult.Success)
@@ -234,13 +234,13 @@ namespace BelreTo.Vision.Calibration.Services
             if (!isSuccess) return (false, null, 0, 0, 0, 0);
 
             // 2. 自动识别机械臂与图像旋转矩阵
-            var robotCameraRotationMatrix = await AutoIdentifyRobotCameraRotationMatrix(calibrationInfo, robot, cancellationToken);
-            if (!robotCameraRotationMatrix.Success)
+            var autoIdentifyResult = await AutoIdentifyRobotCameraRotationMatrix(calibrationInfo, robot, cancellationToken);
+            if (!autoIdentifyResult.Success)
                 return (false, null, 0, 0, 0, 0);
 
-            PixelScaleX = robotCameraRotationMatrix.PixelScaleX;
-            PixelScaleY = robotCameraRotationMatrix.PixelScaleY;
-            Matrix<double> RobotCameraRotationMatrix = robotCameraRotationMatrix.Matrix;
+            PixelScaleX = autoIdentifyResult.PixelScaleX;
+            PixelScaleY = autoIdentifyResult.PixelScaleY;
+            Matrix<double> RobotCameraRotationMatrix = autoIdentifyResult.Matrix;
 
             // 3. 自动调整机械臂位置，使标定块中心与图像中心重合，并赋值给指定中心点
             var autoMoveResult = await AutoMoveRobotToImageCenter(robot, RobotCameraRotationMatrix, PixelScaleX, PixelScaleY, cancellationToken);
@@ -318,13 +318,13 @@ namespace BelreTo.Vision.Calibration.Services
                 await robot.CalibOutIOAsync(true);
             }
             // 2. 自动识别机械臂与图像旋转矩阵
-            var robotCameraRotationMatrix = await AutoIdentifyRobotCameraRotationMatrix(calibrationInfo, robot, cancellationToken);
-            if (!robotCameraRotationMatrix.Success)
+            var autoIdentifyResult = await AutoIdentifyRobotCameraRotationMatrix(calibrationInfo, robot, cancellationToken);
+            if (!autoIdentifyResult.Success)
                 return (false, null, 0, 0, 0, 0);
 
-            PixelScaleX = robotCameraRotationMatrix.PixelScaleX;
-            PixelScaleY = robotCameraRotationMatrix.PixelScaleY;
-            Matrix<double> RobotCameraRotationMatrix = robotCameraRotationMatrix.Matrix;
+            PixelScaleX = autoIdentifyResult.PixelScaleX;
+            PixelScaleY = autoIdentifyResult.PixelScaleY;
+            Matrix<double> RobotCameraRotationMatrix = autoIdentifyResult.Matrix;
 
             // 3. 自动调整机械臂位置，使标定块中心与图像中心重合，并赋值给指定中心点
             var autoMoveResult = await AutoMoveRobotToImageCenter(robot, RobotCameraRotationMatrix, PixelScaleX, PixelScaleY, cancellationToken);
@@ -530,13 +530,13 @@ namespace BelreTo.Vision.Calibration.Services
             if (cancellationToken.IsCancellationRequested)
                 return (false, null, 0, 0);
             var M = CalculateImageRotationMatrix(P0, P1, P2);
-            var P21 = Vector<double>.Build.Dense(new double[] { P1.X, P1.Y }) - Vector<double>.Build.Dense(new double[] { P0.X, P0.Y });
-            var P31 = Vector<double>.Build.Dense(new double[] { P2.X, P2.Y }) - Vector<double>.Build.Dense(new double[] { P0.X, P0.Y });
+            var P10 = Vector<double>.Build.Dense(new double[] { P1.X, P1.Y }) - Vector<double>.Build.Dense(new double[] { P0.X, P0.Y });
+            var P20 = Vector<double>.Build.Dense(new double[] { P2.X, P2.Y }) - Vector<double>.Build.Dense(new double[] { P0.X, P0.Y });
             // Scale in robot units per pixel: the known robot step over the length of the pixel
             // shift it caused, X from the +X move and Y from the +Y move. Example: distance 20
             // with P1-P0 = (100, 0) gives PixelScaleX = 0.2, whatever the image rotation.
-            var PixelScaleX = distance / P21.L2Norm();
-            var PixelScaleY = distance / P31.L2Norm();
+            var PixelScaleX = distance / P10.L2Norm();
+            var PixelScaleY = distance / P20.L2Norm();
             return (true, M, PixelScaleX, PixelScaleY);
         }
         /// <summary>
@@ -658,11 +658,11 @@ namespace BelreTo.Vision.Calibration.Services
                 if (!isSuccess) return (false, null, null, null);
                 if (cancellationToken.IsCancellationRequested)
                     return (false, null, null, null);
-                var robotCameraRotationMatrix = await AutoIdentifyRobotCameraRotationMatrix(calibrationInfo, robot, cancellationToken);
-                if (!robotCameraRotationMatrix.Success)
+                var autoIdentifyResult = await AutoIdentifyRobotCameraRotationMatrix(calibrationInfo, robot, cancellationToken);
+                if (!autoIdentifyResult.Success)
                     return (false, null, null, null);
 
-                var autoMoveResult = await AutoMoveRobotToImageCenter(robot, robotCameraRotationMatrix.Matrix, robotCameraRotationMatrix.PixelScaleX, robotCameraRotationMatrix.PixelScaleY, cancellationToken);
+                var autoMoveResult = await AutoMoveRobotToImageCenter(robot, autoIdentifyResult.Matrix, autoIdentifyResult.PixelScaleX, autoIdentifyResult.PixelScaleY, cancellationToken);
                 if (!autoMoveResult.Success)
                     return (false, null, null, null);
 
@@ -672,7 +672,7 @@ namespace BelreTo.Vision.Calibration.Services
                 {
                     calibrationInfo.MarkPoint = calibrationInfo.CenterPoint.Clone();
                 }
-                calibrationInfo.RobotCameraRotationMatrix = robotCameraRotationMatrix.Matrix.ToArray();
+                calibrationInfo.RobotCameraRotationMatrix = autoIdentifyResult.Matrix.ToArray();
             }
             Matrix<double> RobotCameraRotationMatrix = Matrix<double>.Build.DenseOfArray(calibrationInfo.RobotCameraRotationMatrix);
             List<RPoint> rPoints = new();
@@ -1007,10 +1007,10 @@ namespace BelreTo.Vision.Calibration.Services
                     });
                     // 求出bias向量，并应用旋转矩阵
                     var bias = Vector<double>.Build.Dense(new double[] { Robot_X - calibrationInfo.CalibPoints[0].Robot.X, Robot_Y - calibrationInfo.CalibPoints[0].Robot.Y });
-                    var phere = Vector<double>.Build.Dense(new double[] { curpos_x, curpos_y });
-                    var cc = rotationMatrix * bias + phere;
-                    differenceX.Add(cc[0] - calibrationInfo.MarkPoint!.X);
-                    differenceY.Add(cc[1] - calibrationInfo.MarkPoint!.Y);
+                    var center = Vector<double>.Build.Dense(new double[] { curpos_x, curpos_y });
+                    var transformed = rotationMatrix * bias + center;
+                    differenceX.Add(transformed[0] - calibrationInfo.MarkPoint!.X);
+                    differenceY.Add(transformed[1] - calibrationInfo.MarkPoint!.Y);
                 }
                 else
                 {
