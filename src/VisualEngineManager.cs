@@ -34,7 +34,7 @@ namespace BelreTo.Vision
             // loaded later are never found, because Discover runs once.
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
             {
-                System.Type[] types;
+                Type[] types;
                 try
                 {
                     types = asm.GetTypes();
@@ -42,7 +42,7 @@ namespace BelreTo.Vision
                 catch (ReflectionTypeLoadException rtle)
                 {
                     // 部分类型未加载, 取已加载的部分继续(不中止整个程序集)
-                    types = rtle.Types?.Where(t => t != null).ToArray() ?? System.Type.EmptyTypes;
+                    types = rtle.Types?.Where(t => t != null).ToArray() ?? Type.EmptyTypes;
                 }
                 catch
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -559,8 +560,7 @@ namespace BelreTo.Vision.Calibration.Services
 
             var p = (k - c - l.DotProduct(k - c) * l) / (k - c - l.DotProduct(k - c) * l).L2Norm();
 
-            var t = Matrix<double>.Build.DenseOfColumnVectors(new[] { l, p });
-            return t;
+            return Matrix<double>.Build.DenseOfColumnVectors(new[] { l, p });
         }
         /// <summary>
         /// Closed loop that moves the arm until the detected target sits within one pixel of the
@@ -578,7 +578,7 @@ namespace BelreTo.Vision.Calibration.Services
                 return (false, default, default, default);
             PointF curPixel = new((float)result.X, (float)result.Y);
             // Image centre uses integer division, so an odd width of 1281 gives 640.
-            PointF P0 = new((float)(result.width / 2), (float)(result.height / 2));
+            PointF P0 = new(result.width / 2, result.height / 2);
             RPoint curpos = robot.GetRobotPos();
             for (int i = 0; i < 10; i++)
             {
@@ -689,7 +689,7 @@ namespace BelreTo.Vision.Calibration.Services
             // old points are never mixed in.
             if (calibrationInfo.CalibPoints == null)
             {
-                calibrationInfo.CalibPoints = new System.Collections.ObjectModel.ObservableCollection<RobotPixelPoint>();
+                calibrationInfo.CalibPoints = new ObservableCollection<RobotPixelPoint>();
             }
             else
             {
@@ -815,12 +815,11 @@ namespace BelreTo.Vision.Calibration.Services
             double c = mat2d.Get<double>(1, 0);
             double d = mat2d.Get<double>(1, 1);
             double ty = mat2d.Get<double>(1, 2);
-            var vv = new double[,]
+            Matrix<double> matrix = Matrix<double>.Build.DenseOfArray(new double[,]
             {
                 {a,b,tx},
                 {c,d,ty }
-            };
-            Matrix<double> matrix = Matrix<double>.Build.DenseOfArray(vv);
+            });
             calibrationInfo.AffineTransformationMaterial = matrix.ToArray();
             // Column norms give the robot length per image pixel along each axis. Example: a=0,
             // c=0.05 gives ScaleX 0.05.
