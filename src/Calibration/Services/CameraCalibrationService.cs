@@ -765,9 +765,9 @@ namespace BelreTo.Vision.Calibration.Services
             if (cancellationToken.IsCancellationRequested)
                 return (false, null, null, null);
             // 计算仿射变换矩阵并估计缩放、旋转及平移量
-            using var matPixel = new Mat(9, 2, MatType.CV_64F);
-            using var matRobot = new Mat(9, 2, MatType.CV_64F);
-            for (int i = 0; i < 9; i++)
+            using var matPixel = new Mat(grid.Length, 2, MatType.CV_64F);
+            using var matRobot = new Mat(grid.Length, 2, MatType.CV_64F);
+            for (int i = 0; i < grid.Length; i++)
             {
                 matPixel.Set<double>(i, 0, PixelPoslist[i].X);
                 matPixel.Set<double>(i, 1, PixelPoslist[i].Y);
@@ -845,7 +845,7 @@ namespace BelreTo.Vision.Calibration.Services
             List<double> differenceY = new();
             // Residuals are worked out with the same robot-side targets as in the fit, so they
             // measure how well the fit matches, RANSAC outliers included.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < grid.Length; i++)
             {
                 var pixel = Vector<double>.Build.Dense([PixelPoslist[i].X, PixelPoslist[i].Y, 1]);
                 if (calibrationInfo.CameraMount == CameraMount.MobileJ4 || calibrationInfo.CameraMount == CameraMount.MobileDown_XYPlatform)
@@ -877,8 +877,8 @@ namespace BelreTo.Vision.Calibration.Services
                 sumX += Math.Pow(differenceX[differenceX.Count - 1], 2);
                 sumY += Math.Pow(differenceY[differenceY.Count - 1], 2);
             }
-            double rmsX = Math.Sqrt(sumX / 9);
-            double rmsY = Math.Sqrt(sumY / 9);
+            double rmsX = Math.Sqrt(sumX / grid.Length);
+            double rmsY = Math.Sqrt(sumY / grid.Length);
             var errorDistances = differenceX.Zip(differenceY, (dx, dy) => Math.Sqrt(dx * dx + dy * dy)).ToList();
             CalibrationResult calibrationResult = new CalibrationResult();
             calibrationResult.ScaleX = pixelScaleX;
@@ -984,7 +984,7 @@ namespace BelreTo.Vision.Calibration.Services
             double sumY = 0;
             List<double> differenceX = new();
             List<double> differenceY = new();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < grid.Length; i++)
             {
                 if (calibrationInfo.CameraMount == CameraMount.MobileJ4 || calibrationInfo.CameraMount == CameraMount.MobileDown_XYPlatform)
                 {
@@ -1033,8 +1033,8 @@ namespace BelreTo.Vision.Calibration.Services
                 sumX += Math.Pow(differenceX[differenceX.Count - 1], 2);
                 sumY += Math.Pow(differenceY[differenceY.Count - 1], 2);
             }
-            double rmsX = Math.Sqrt(sumX / 5);
-            double rmsY = Math.Sqrt(sumY / 5);
+            double rmsX = Math.Sqrt(sumX / grid.Length);
+            double rmsY = Math.Sqrt(sumY / grid.Length);
             CalibrationTestResult calibrationTestResult = new();
             // Signed extremes are kept rather than absolute values, so the offset direction can be
             // seen.
